@@ -31,19 +31,35 @@ namespace ImageZebra
         public static string ImageToZPLString(string source)
         {
             var bmp = (Bitmap)Image.FromFile(source);
+            // 1-bit rows are copied as they are; any other format is read as 32-bit BGRA and packed.
+            bool oneBit = bmp.PixelFormat == System.Drawing.Imaging.PixelFormat.Format1bppIndexed;
             var btmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), 
-                         System.Drawing.Imaging.ImageLockMode.ReadOnly, bmp.PixelFormat);
-            // Bytes per packed 1-bit row, rounded up: a width of 100 gives 13. Only this many
-            // bytes are read per row, which covers the whole row only for 1-bit-per-pixel images.
+                         System.Drawing.Imaging.ImageLockMode.ReadOnly, oneBit ? bmp.PixelFormat : System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            // Bytes per packed 1-bit row, rounded up: a width of 100 gives 13.
             int rowBits = (bmp.Width + 7) / 8;
             byte[] lineData = new byte[rowBits];
+            byte[] pixels = new byte[bmp.Width * 4];
             StringBuilder str = new StringBuilder(rowBits*bmp.Height*2);
 
             IntPtr srcAddress = btmpData.Scan0;
             int line;
             for (line = 0; line < bmp.Height; line++)
             {
-                System.Runtime.InteropServices.Marshal.Copy(srcAddress, lineData, 0, rowBits);
+                if (oneBit)
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(srcAddress, lineData, 0, rowBits);
+                    // The bits past the width are set to 1, as light pixels, so they print nothing.
+                    lineData[rowBits - 1] |= (byte)((1 << (rowBits * 8 - bmp.Width)) - 1);
+                }
+                else
+                {
+                    System.Runtime.InteropServices.Marshal.Copy(srcAddress, pixels, 0, pixels.Length);
+                    // As in the EPL output, a luminance above 127 and the bits past the width give 1,
+                    // the leftmost pixel going into the most significant bit.
+                    for (int x = 0; x < rowBits * 8; x++)
+                        lineData[x / 8] = (byte)((lineData[x / 8] << 1) | (x >= bmp.Width ||
+                            (int)((pixels[x * 4 + 2] * 0.3) + (pixels[x * 4 + 1] * 0.59) + (pixels[x * 4] * 0.11)) > 127 ? 1 : 0));
+                }
                 for (int i = 0; i < rowBits; i++)
                     str.AppendFormat("{0:X2}", (byte)~lineData[i]); // Z uses negative numbers, hence bitwise NOT
                 // Advance by Stride, not rowBits, because rows in memory can be padded beyond the
@@ -108,6 +124,7 @@ namespace ImageZebra
                         memory.WriteTo(file);
                 }
             }
+            bmp.Dispose();
         }
     }
 }

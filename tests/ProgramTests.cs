@@ -72,12 +72,12 @@ namespace ImageZebra.Tests
 
             Assert.Equal(0, Run(out _, bmp));
 
-            Assert.Equal("~DG000.GRF,6,2,807F3F3FAABF", File.ReadAllText(Path.Combine(dir, "one.zpl")));
+            Assert.Equal("~DG000.GRF,6,2,80403F00AA80", File.ReadAllText(Path.Combine(dir, "one.zpl")));
             Assert.Equal(Epl("2,3,", 0x7F, 0xBF, 0xC0, 0xFF, 0x55, 0x7F), File.ReadAllBytes(Path.Combine(dir, "one.epl")));
         }
 
         [Fact]
-        public void TrueColourBmpGivesEplByLuminance()
+        public void TrueColourBmpGivesEplAndZplByLuminance()
         {
             // Pixels as B,G,R: grey 127, grey 129, red, blue, grey 200 / black, white, green, grey 100, grey 130.
             string bmp = WriteBmp("grey.bmp", 5, 24, new byte[0], new[]
@@ -90,6 +90,8 @@ namespace ImageZebra.Tests
 
             // Light pixels are 1, the leftmost in the top bit, and the three bits past the width are 1.
             Assert.Equal(Epl("1,2,", 0x4F, 0x6F), File.ReadAllBytes(Path.Combine(dir, "grey.epl")));
+            // ZPL holds the same bits inverted.
+            Assert.Equal("~DG000.GRF,2,1,B090", File.ReadAllText(Path.Combine(dir, "grey.zpl")));
         }
 
         [Fact]
