@@ -36,10 +36,10 @@ namespace ImageZebra
             var btmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), 
                          System.Drawing.Imaging.ImageLockMode.ReadOnly, oneBit ? bmp.PixelFormat : System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             // Bytes per packed 1-bit row, rounded up: a width of 100 gives 13.
-            int rowBits = (bmp.Width + 7) / 8;
-            byte[] lineData = new byte[rowBits];
+            int bytesPerRow = (bmp.Width + 7) / 8;
+            byte[] lineData = new byte[bytesPerRow];
             byte[] pixels = new byte[bmp.Width * 4];
-            StringBuilder str = new StringBuilder(rowBits*bmp.Height*2);
+            StringBuilder str = new StringBuilder(bytesPerRow*bmp.Height*2);
 
             IntPtr srcAddress = btmpData.Scan0;
             int line;
@@ -47,22 +47,22 @@ namespace ImageZebra
             {
                 if (oneBit)
                 {
-                    System.Runtime.InteropServices.Marshal.Copy(srcAddress, lineData, 0, rowBits);
+                    System.Runtime.InteropServices.Marshal.Copy(srcAddress, lineData, 0, bytesPerRow);
                     // The bits past the width are set to 1, as light pixels, so they print nothing.
-                    lineData[rowBits - 1] |= (byte)((1 << (rowBits * 8 - bmp.Width)) - 1);
+                    lineData[bytesPerRow - 1] |= (byte)((1 << (bytesPerRow * 8 - bmp.Width)) - 1);
                 }
                 else
                 {
                     System.Runtime.InteropServices.Marshal.Copy(srcAddress, pixels, 0, pixels.Length);
                     // As in the EPL output, a luminance above 127 and the bits past the width give 1,
                     // the leftmost pixel going into the most significant bit.
-                    for (int x = 0; x < rowBits * 8; x++)
+                    for (int x = 0; x < bytesPerRow * 8; x++)
                         lineData[x / 8] = (byte)((lineData[x / 8] << 1) | (x >= bmp.Width ||
                             (int)((pixels[x * 4 + 2] * 0.3) + (pixels[x * 4 + 1] * 0.59) + (pixels[x * 4] * 0.11)) > 127 ? 1 : 0));
                 }
-                for (int i = 0; i < rowBits; i++)
+                for (int i = 0; i < bytesPerRow; i++)
                     str.AppendFormat("{0:X2}", (byte)~lineData[i]); // Z uses negative numbers, hence bitwise NOT
-                // Advance by Stride, not rowBits, because rows in memory can be padded beyond the
+                // Advance by Stride, not bytesPerRow, because rows in memory can be padded beyond the
                 // packed width.
                 srcAddress = new IntPtr(srcAddress.ToInt64() + btmpData.Stride);
             }
@@ -70,7 +70,7 @@ namespace ImageZebra
             bmp.Dispose();
             // The header gives total bytes, then bytes per row: 13 bytes by 50 rows gives 650,
             // written as 1300 hex characters.
-            string zplImageString = string.Format("~DG{0}.GRF,{1},{2},","000",rowBits*line,rowBits) + str;
+            string zplImageString = string.Format("~DG{0}.GRF,{1},{2},","000",bytesPerRow*line,bytesPerRow) + str;
             return zplImageString;
         }
 
