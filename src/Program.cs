@@ -33,7 +33,7 @@ namespace ImageZebra
             var bmp = (Bitmap)Image.FromFile(source);
             // 1-bit rows are copied as they are; any other format is read as 32-bit BGRA and packed.
             bool oneBit = bmp.PixelFormat == System.Drawing.Imaging.PixelFormat.Format1bppIndexed;
-            var btmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), 
+            var bmpData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), 
                          System.Drawing.Imaging.ImageLockMode.ReadOnly, oneBit ? bmp.PixelFormat : System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             // Bytes per packed 1-bit row, rounded up: a width of 100 gives 13.
             int bytesPerRow = (bmp.Width + 7) / 8;
@@ -41,7 +41,7 @@ namespace ImageZebra
             byte[] pixels = new byte[bmp.Width * 4];
             StringBuilder str = new StringBuilder(bytesPerRow*bmp.Height*2);
 
-            IntPtr srcAddress = btmpData.Scan0;
+            IntPtr srcAddress = bmpData.Scan0;
             int line;
             for (line = 0; line < bmp.Height; line++)
             {
@@ -64,9 +64,9 @@ namespace ImageZebra
                     str.AppendFormat("{0:X2}", (byte)~lineData[i]); // Z uses negative numbers, hence bitwise NOT
                 // Advance by Stride, not bytesPerRow, because rows in memory can be padded beyond the
                 // packed width.
-                srcAddress = new IntPtr(srcAddress.ToInt64() + btmpData.Stride);
+                srcAddress = new IntPtr(srcAddress.ToInt64() + bmpData.Stride);
             }
-            if (btmpData != null) bmp.UnlockBits(btmpData);
+            if (bmpData != null) bmp.UnlockBits(bmpData);
             bmp.Dispose();
             // The header gives total bytes, then bytes per row: 13 bytes by 50 rows gives 650,
             // written as 1300 hex characters.
