@@ -23,7 +23,7 @@ namespace ImageZebra
             string fn = Path.GetFileNameWithoutExtension(args[0]);
             string fpfn = Path.Combine(fp, fn);
             string eplPath = fpfn+".epl";
-            ImageToEPLString(args[0],eplPath);
+            ImageToEPLFile(args[0],eplPath);
             using (StreamWriter file = new StreamWriter(fpfn+".zpl"))
                 file.Write(ImageToZPLString(args[0]));
         }
@@ -74,7 +74,7 @@ namespace ImageZebra
             return zplImageString;
         }
 
-        public static void ImageToEPLString(string source,string dest)
+        public static void ImageToEPLFile(string source,string dest)
         {
             var bmp = (Bitmap)Image.FromFile(source);
             using (var memory = new MemoryStream())
