@@ -22,8 +22,7 @@ namespace ImageZebra
             string fp = Path.GetDirectoryName(args[0]);
             string fn = Path.GetFileNameWithoutExtension(args[0]);
             string fpfn = Path.Combine(fp, fn);
-            string eplPath = fpfn+".epl";
-            ImageToEPLFile(args[0],eplPath);
+            ImageToEPLFile(args[0],fpfn+".epl");
             using (StreamWriter file = new StreamWriter(fpfn+".zpl"))
                 file.Write(ImageToZPLString(args[0]));
         }
@@ -70,8 +69,7 @@ namespace ImageZebra
             bmp.Dispose();
             // The header gives total bytes, then bytes per row: 13 bytes by 50 rows gives 650,
             // written as 1300 hex characters.
-            string zplImageString = string.Format("~DG{0}.GRF,{1},{2},","000",bytesPerRow*line,bytesPerRow) + str;
-            return zplImageString;
+            return string.Format("~DG{0}.GRF,{1},{2},","000",bytesPerRow*line,bytesPerRow) + str;
         }
 
         public static void ImageToEPLFile(string source,string dest)
