@@ -118,7 +118,7 @@ namespace ImageZebra
 
                     memory.Position = 0;
                     using (var file = new FileStream(dest,
-                                        FileMode.Create, System.IO.FileAccess.ReadWrite))
+                                        FileMode.Create, FileAccess.ReadWrite))
                         memory.WriteTo(file);
                 }
             }
